@@ -5,7 +5,7 @@
  * briefly, then either calls UninstallerEngine.ExecuteUninstall directly when --silent or /S is
  * present, or opens MainWindow. GetTargetInstallDir resolves the folder from the worker argument
  * first, then the per-user uninstall registry entry, then the default per-user Programs folder,
- * and last the executable's own folder.
+ * and last the executable's own folder if it holds the installed program; else it is empty.
  */
 using System;
 using System.IO;
@@ -82,8 +82,10 @@ namespace EvsaRix
             if (isSilent)
             {
                 // Silent mode passes true for cleanAppData, so personal settings and cache are
-                // always removed, and it passes no progress callback.
+                // always removed, and it passes no progress callback. As the window's buttons do,
+                // it then has a temp worker copy delete itself.
                 UninstallerEngine.ExecuteUninstall(targetInstallDir, true, null);
+                UninstallerEngine.ScheduleSelfDelete();
                 Shutdown(0);
             }
             else
@@ -133,13 +135,15 @@ namespace EvsaRix
             // 3. Lấy thư mục chứa file thực thi hiện tại
             string localAppDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             string defaultLocalPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "DorriVo MOD");
-            // The executable's own folder is used only when this default folder is absent.
+            // The executable's own folder is used only when this default folder is absent, and
+            // only if it holds the installed program: an uninstaller started from elsewhere, such
+            // as a downloads folder, gets no folder and so deletes none.
             if (Directory.Exists(defaultLocalPath))
             {
                 return defaultLocalPath;
             }
 
-            return localAppDir;
+            return File.Exists(Path.Combine(localAppDir, "DorriVo MOD.exe")) ? localAppDir : "";
         }
     }
 }

@@ -61,7 +61,9 @@ namespace EvsaRix
         private static void TerminateProcesses(string installDir)
         {
             // Matching is by substring of the lower-cased process name. For example, "DorriVo MOD
-            // Helper" contains "dorrivo mod" and is selected.
+            // Helper" contains "dorrivo mod" and is selected. "electron" is a name that other
+            // programs' processes carry too, so it alone selects none: the program's own runtime
+            // runs from the install folder and is selected by the path check below.
             string[] targetNames = new[] { "dorrivo mod", "dorrivo mod.exe", "rx3-studio", "electron" };
             try
             {
@@ -73,7 +75,7 @@ namespace EvsaRix
                         bool isTarget = false;
                         foreach (var tn in targetNames)
                         {
-                            if (nameLower.Contains(tn)) { isTarget = true; break; }
+                            if (nameLower.Contains(tn)) { isTarget = tn != "electron"; break; }
                         }
 
                         bool isInVault = false;
@@ -92,7 +94,8 @@ namespace EvsaRix
                             catch { }
                         }
 
-                        if (isTarget || isInVault)
+                        // This process is never ended, even when it runs from the install folder.
+                        if ((isTarget || isInVault) && proc.Id != Environment.ProcessId)
                         {
                             proc.Kill();
                             // Waits up to two seconds per process so its files are released before

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using EvsaRix;
 using Xunit;
@@ -82,6 +83,32 @@ namespace EvsaRix.Tests
             Assert.False(Directory.Exists(_installDir));
             foreach (string folder in _appDataFolders) Assert.True(Directory.Exists(folder), folder);
             Assert.Equal(new[] { 15, 35, 55, 80, 100 }, reported);
+        }
+
+        private static Process StartSleepAs(string folder, string name)
+        {
+            string exe = Path.Combine(Directory.CreateDirectory(folder).FullName, name);
+            File.Copy("/bin/sleep", exe);
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return Process.Start(exe, "60");
+        }
+
+        [Fact]
+        public void UninstallEndsProcessesRunFromInstallFolderButNotSameNamedOnesElsewhere()
+        {
+            using Process inside = StartSleepAs(Path.Combine(_installDir, "resources"), "electron");
+            using Process outside = StartSleepAs(Path.Combine(_root, "other program"), "electron");
+            try
+            {
+                Uninstall(false);
+
+                Assert.True(inside.WaitForExit(5000));
+                Assert.False(outside.HasExited);
+            }
+            finally
+            {
+                foreach (Process process in new[] { inside, outside }) if (!process.HasExited) process.Kill();
+            }
         }
     }
 }
