@@ -166,7 +166,8 @@ namespace ValriMex
                 // 1. Dừng triệt để phiên bản cũ đang chạy ngầm
                 int currentId = Process.GetCurrentProcess().Id;
                 // Processes are matched by name without extension, and this setup's own process id
-                // is filtered out so it never kills itself.
+                // is filtered out so it never kills itself. The runtime names are shared by other
+                // programs, so those match only a process running from the install folder.
                 string[] procs = { "DorriVo MOD", "electron", "node", "python", "pythonw" };
                 // Up to 15 passes: each kills every match it finds, then sleeps 200 ms and looks
                 // again, because a killed process may not be gone yet; the loop stops at the first
@@ -179,7 +180,7 @@ namespace ValriMex
                     {
                         try
                         {
-                            Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId).ToArray();
+                            Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId && (pName == "DorriVo MOD" || IsRunningFrom(p, _targetDirectory))).ToArray();
                             if (ps.Length > 0)
                             {
                                 foundActive = true;
@@ -289,6 +290,16 @@ namespace ValriMex
             // Reached only after the worker returns, whether the install succeeded or its errors
             // were swallowed; the window is never shown on this path.
             Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// True when the process's executable lies under folder; a process whose module cannot be
+        /// read, or an empty folder, counts as running elsewhere.
+        /// </summary>
+        private static bool IsRunningFrom(Process process, string folder)
+        {
+            try { return !string.IsNullOrEmpty(folder) && (process.MainModule?.FileName ?? "").StartsWith(folder, StringComparison.OrdinalIgnoreCase); }
+            catch { return false; }
         }
 
         /// <summary>
@@ -468,7 +479,7 @@ namespace ValriMex
         }
 
         /// <summary>
-        /// Deletes the loose files directly in targetDir, except five kept names, then the whole
+        /// Deletes the loose files directly in targetDir, except six kept names, then the whole
         /// dist subfolder; other subfolders stay. The optional callback gets a status text and a
         /// percent between 60 and 95, and only for files that were deleted, not skipped ones.
         /// </summary>
@@ -477,7 +488,7 @@ namespace ValriMex
             try
             {
                 if (!Directory.Exists(targetDir)) return;
-                string[] preserveFiles = { "license.json", "cloud_auth.json", ".tl_rx3_key.dat", "custom-logo.png", "device_id.txt" };
+                string[] preserveFiles = { "license.json", "cloud_auth.json", ".tl_rx3_key.dat", "custom-logo.png", "device_id.txt", "user_settings.json" };
                 var rootDir = new DirectoryInfo(targetDir);
                 var files = rootDir.GetFiles();
                 for (int i = 0; i < files.Length; i++)
@@ -680,7 +691,8 @@ namespace ValriMex
             }
             catch (Exception ex)
             {
-                File.WriteAllText(logFile, ex.ToString());
+                // The log goes into the same fixed folder, which may be missing too.
+                try { File.WriteAllText(logFile, ex.ToString()); } catch { }
             }
         }
 
@@ -963,7 +975,7 @@ namespace ValriMex
 
                 // The progress page is shown before the worker starts, so its controls are visible
                 // and the footer buttons stay hidden for the whole install; StartInstallationAsync
-                // moves on to page 5 itself.
+                // moves on to page 5 itself once the install has succeeded.
                 ShowPage(4);
                 await StartInstallationAsync();
             }
@@ -1006,7 +1018,8 @@ namespace ValriMex
             // The whole install runs on the thread pool so the window stays responsive; each
             // control update goes through Dispatcher.Invoke, which waits for the UI thread, so
             // progress never runs ahead of what is shown. Any exception stops the remaining steps
-            // and shows an error dialog.
+            // and shows an error dialog, and the window then stays on the progress page.
+            bool installed = false;
             await Task.Run(() =>
             {
                 try
@@ -1024,7 +1037,7 @@ namespace ValriMex
                         {
                             try
                             {
-                                Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId).ToArray();
+                                Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId && (pName == "DorriVo MOD" || IsRunningFrom(p, _targetDirectory))).ToArray();
                                 if (ps.Length > 0)
                                 {
                                     foundActive = true;
@@ -1154,6 +1167,7 @@ namespace ValriMex
 
                             // 4. Ghi Registry Uninstall chuẩn Windows 10/11
                             RegisterUninstall(exePath, _targetDirectory, uninstExe);
+                            installed = true;
                         }
                     }
                 }
@@ -1166,7 +1180,7 @@ namespace ValriMex
                 }
             });
 
-            ShowPage(5);
+            if (installed) ShowPage(5);
         }
 
         private async Task StartUpdateFlowAsync()
@@ -1197,7 +1211,7 @@ namespace ValriMex
                         {
                             try
                             {
-                                Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId).ToArray();
+                                Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId && (pName == "DorriVo MOD" || IsRunningFrom(p, _targetDirectory))).ToArray();
                                 if (ps.Length > 0)
                                 {
                                     foundActive = true;
@@ -1496,7 +1510,7 @@ namespace ValriMex
                         }
                         else
                         {
-                            key.SetValue("UninstallString", $"cmd.exe /c \"rmdir /s /q \\\"{installDir}\\\"\"");
+                            key.SetValue("UninstallString", $"cmd.exe /c rmdir /s /q \"{installDir}\"");
                         }
 
                         key.SetValue("HelpLink", "https://studio-vendor.example");
