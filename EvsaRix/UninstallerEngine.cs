@@ -52,7 +52,7 @@ namespace EvsaRix
 
                 progressCallback?.Invoke("Hoàn tất gỡ cài đặt DorriVo MOD!", 100);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Ignore error and finish gently
             }
@@ -78,7 +78,7 @@ namespace EvsaRix
                             if (nameLower.Contains(tn)) { isTarget = tn != "electron"; break; }
                         }
 
-                        bool isInVault = false;
+                        bool isInInstallDir = false;
                         if (!string.IsNullOrEmpty(installDir))
                         {
                             try
@@ -88,14 +88,14 @@ namespace EvsaRix
                                 string path = proc.MainModule?.FileName ?? "";
                                 if (!string.IsNullOrEmpty(path) && path.StartsWith(installDir, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    isInVault = true;
+                                    isInInstallDir = true;
                                 }
                             }
                             catch { }
                         }
 
                         // This process is never ended, even when it runs from the install folder.
-                        if ((isTarget || isInVault) && proc.Id != Environment.ProcessId)
+                        if ((isTarget || isInInstallDir) && proc.Id != Environment.ProcessId)
                         {
                             proc.Kill();
                             // Waits up to two seconds per process so its files are released before

@@ -17,12 +17,10 @@ namespace ValriMex
     public partial class MainWindow : Window
     {
         // Bảng màu giao diện
+        // The green brushes mark a finished card (badge background, badge text, card border), and
+        // the active brushes mark the card or stepper pill currently in progress;
+        // StartUpdateFlowAsync swaps a card from one set to the other.
         private static readonly System.Windows.Media.SolidColorBrush BrushGreenBg = CreateFrozenBrush("#064e3b");
-        /// <summary>
-        /// The green brushes mark a finished card (badge background, badge text, card border), and
-        /// the active brushes mark the card or stepper pill currently in progress;
-        /// StartUpdateFlowAsync swaps a card from one set to the other.
-        /// </summary>
         private static readonly System.Windows.Media.SolidColorBrush BrushGreenFg = CreateFrozenBrush("#10b981");
         private static readonly System.Windows.Media.SolidColorBrush BrushGreenBorder = CreateFrozenBrush("#059669");
         private static readonly System.Windows.Media.SolidColorBrush BrushActiveBg = CreateFrozenBrush("#0f263e");
@@ -765,10 +763,7 @@ namespace ValriMex
         {
             // Lights exactly one stepper pill for the given page, using the shared frozen brushes
             // when active and a transparent background with muted text otherwise.
-            var brushActive = BrushActiveBg;
-            var brushActiveFg = BrushActiveFg;
             var brushInact = System.Windows.Media.Brushes.Transparent;
-            var brushInactFg = BrushInactiveFg;
 
             // In update mode pages 1 and 2 light pills 1 and 2, page 5 lights pill 3, and any
             // other value, such as the 4 passed by ShowPage(4), lights none until
@@ -777,27 +772,27 @@ namespace ValriMex
             {
                 // Ánh xạ: Mục 1 (Kiểm tra) -> Trang 1 | Mục 2 (Cài đặt & Dọn dẹp) -> Trang 4, 5
                 int updPage = (page == 5) ? 3 : page;
-                updStep1Pill.Background = (updPage == 1) ? brushActive : brushInact;
-                updStep1Num.Foreground = (updPage == 1) ? brushActiveFg : brushInactFg;
-                updStep1Txt.Foreground = (updPage == 1) ? System.Windows.Media.Brushes.White : brushInactFg;
+                updStep1Pill.Background = (updPage == 1) ? BrushActiveBg : brushInact;
+                updStep1Num.Foreground = (updPage == 1) ? BrushActiveFg : BrushInactiveFg;
+                updStep1Txt.Foreground = (updPage == 1) ? System.Windows.Media.Brushes.White : BrushInactiveFg;
 
-                updStep2Pill.Background = (updPage == 2) ? brushActive : brushInact;
-                updStep2Num.Foreground = (updPage == 2) ? brushActiveFg : brushInactFg;
-                updStep2Txt.Foreground = (updPage == 2) ? System.Windows.Media.Brushes.White : brushInactFg;
+                updStep2Pill.Background = (updPage == 2) ? BrushActiveBg : brushInact;
+                updStep2Num.Foreground = (updPage == 2) ? BrushActiveFg : BrushInactiveFg;
+                updStep2Txt.Foreground = (updPage == 2) ? System.Windows.Media.Brushes.White : BrushInactiveFg;
 
-                updStep3Pill.Background = (updPage == 3) ? brushActive : brushInact;
-                updStep3Num.Foreground = (updPage == 3) ? brushActiveFg : brushInactFg;
-                updStep3Txt.Foreground = (updPage == 3) ? System.Windows.Media.Brushes.White : brushInactFg;
+                updStep3Pill.Background = (updPage == 3) ? BrushActiveBg : brushInact;
+                updStep3Num.Foreground = (updPage == 3) ? BrushActiveFg : BrushInactiveFg;
+                updStep3Txt.Foreground = (updPage == 3) ? System.Windows.Media.Brushes.White : BrushInactiveFg;
                 return;
             }
 
             // The five-pill stepper changes backgrounds only; its numbers keep the white text set
             // in the markup.
-            step1Pill.Background = (page == 1) ? brushActive : brushInact;
-            step2Pill.Background = (page == 2) ? brushActive : brushInact;
-            step3Pill.Background = (page == 3) ? brushActive : brushInact;
-            step4Pill.Background = (page == 4) ? brushActive : brushInact;
-            step5Pill.Background = (page == 5) ? brushActive : brushInact;
+            step1Pill.Background = (page == 1) ? BrushActiveBg : brushInact;
+            step2Pill.Background = (page == 2) ? BrushActiveBg : brushInact;
+            step3Pill.Background = (page == 3) ? BrushActiveBg : brushInact;
+            step4Pill.Background = (page == 4) ? BrushActiveBg : brushInact;
+            step5Pill.Background = (page == 5) ? BrushActiveBg : brushInact;
         }
 
         private void ShowPage(int page)
@@ -1399,12 +1394,12 @@ namespace ValriMex
                             });
 
                             // Shortcuts
-                            string desktopDir2 = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                            string desktopDir = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                             string exePath = Path.Combine(_targetDirectory, "DorriVo MOD.exe");
                             string uninstExe = Path.Combine(_targetDirectory, "Uninstall.exe");
                             // The update path always rewrites the desktop shortcut, whatever the
                             // page 3 checkbox says, then the Start Menu links.
-                            CreateShortcut(exePath, Path.Combine(desktopDir2, "DorriVo MOD.lnk"), "DorriVo MOD - Pioneer XDJ-RX3 Studio", _targetDirectory);
+                            CreateShortcut(exePath, Path.Combine(desktopDir, "DorriVo MOD.lnk"), "DorriVo MOD - Pioneer XDJ-RX3 Studio", _targetDirectory);
 
                             string startMenuDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "DorriVo MOD");
                             if (!Directory.Exists(startMenuDir)) Directory.CreateDirectory(startMenuDir);
