@@ -38,7 +38,7 @@ namespace EvsaRix
                 // Khởi động tiến trình con trong thư mục tạm để xóa triệt để các tệp đang chạy (self-delete)
                 try
                 {
-                    string executablePath = Environment.ProcessPath;
+                    string? executablePath = Environment.ProcessPath;
                     if (!string.IsNullOrEmpty(executablePath) && File.Exists(executablePath))
                     {
                         string tempDir = Path.GetTempPath();
@@ -116,11 +116,11 @@ namespace EvsaRix
             // 2. Tra cứu trong Registry CurrentUser (nơi đăng ký bởi setup của DorriVo MOD CurrentUser)
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\DorriVoMOD"))
+                using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\DorriVoMOD"))
                 {
                     if (key != null)
                     {
-                        string loc = key.GetValue("InstallLocation") as string;
+                        string? loc = key.GetValue("InstallLocation") as string;
                         // The registered location is used only if that folder still exists on
                         // disk.
                         if (!string.IsNullOrEmpty(loc) && Directory.Exists(loc))
