@@ -162,34 +162,7 @@ namespace ValriMex
             await Task.Run(() =>
             {
                 // 1. Dừng triệt để phiên bản cũ đang chạy ngầm
-                int currentId = Process.GetCurrentProcess().Id;
-                // Processes are matched by name without extension, and this setup's own process id
-                // is filtered out so it never kills itself. The runtime names are shared by other
-                // programs, so those match only a process running from the install folder.
-                string[] procs = { "DorriVo MOD", "electron", "node", "python", "pythonw" };
-                // Up to 15 passes: each kills every match it finds, then sleeps 200 ms and looks
-                // again, because a killed process may not be gone yet; the loop stops at the first
-                // pass that finds none. At most 15 × 200 ms = 3 s of waiting, plus the 300 ms
-                // pause below.
-                for (int k = 0; k < 15; k++)
-                {
-                    bool foundActive = false;
-                    foreach (string pName in procs)
-                    {
-                        try
-                        {
-                            Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId && (pName == "DorriVo MOD" || IsRunningFrom(p, _targetDirectory))).ToArray();
-                            if (ps.Length > 0)
-                            {
-                                foundActive = true;
-                                foreach (var p in ps) try { p.Kill(); } catch { }
-                            }
-                        }
-                        catch { }
-                    }
-                    if (!foundActive) break;
-                    System.Threading.Thread.Sleep(200);
-                }
+                CloseRunningProcesses(_targetDirectory);
                 // The extra pause gives the killed processes time to release their file handles
                 // before files are deleted and overwritten.
                 System.Threading.Thread.Sleep(300);
@@ -288,6 +261,39 @@ namespace ValriMex
             // Reached only after the worker returns, whether the install succeeded or its errors
             // were swallowed; the window is never shown on this path.
             Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// Ends the installed program before its files are replaced, in up to 15 passes: each
+        /// kills every match it finds, then sleeps 200 ms and looks again, because a killed process
+        /// may not be gone yet; it stops at the first pass that finds none, so at most 15 × 200 ms
+        /// = 3 s of waiting. Processes are matched by name without extension, and this setup's own
+        /// process id is filtered out so it never kills itself. The runtime names are shared by
+        /// other programs, so those match only a process running from the install folder.
+        /// </summary>
+        private static void CloseRunningProcesses(string installDir)
+        {
+            int currentId = Process.GetCurrentProcess().Id;
+            string[] procs = { "DorriVo MOD", "electron", "node", "python", "pythonw" };
+            for (int k = 0; k < 15; k++)
+            {
+                bool foundActive = false;
+                foreach (string pName in procs)
+                {
+                    try
+                    {
+                        Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId && (pName == "DorriVo MOD" || IsRunningFrom(p, installDir))).ToArray();
+                        if (ps.Length > 0)
+                        {
+                            foundActive = true;
+                            foreach (var p in ps) try { p.Kill(); } catch { }
+                        }
+                    }
+                    catch { }
+                }
+                if (!foundActive) break;
+                System.Threading.Thread.Sleep(200);
+            }
         }
 
         /// <summary>
@@ -1021,29 +1027,7 @@ namespace ValriMex
                 {
                     // 1. Tự động tắt các tiến trình DorriVo MOD đang chạy trước (tránh lỗi tệp bị khóa khi giải nén ghi đè)
                     this.Dispatcher.Invoke(() => { txtCurrentFile.Text = "Đang đóng phiên bản cũ và dọn dẹp bộ nhớ..."; });
-                    int currentId = Process.GetCurrentProcess().Id;
-                    string[] procs = { "DorriVo MOD", "electron", "node", "python", "pythonw" };
-                    // Same kill loop as the silent update: up to 15 passes 200 ms apart, stopping
-                    // at the first pass that finds no matching process.
-                    for (int k = 0; k < 15; k++)
-                    {
-                        bool foundActive = false;
-                        foreach (string pName in procs)
-                        {
-                            try
-                            {
-                                Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId && (pName == "DorriVo MOD" || IsRunningFrom(p, _targetDirectory))).ToArray();
-                                if (ps.Length > 0)
-                                {
-                                    foundActive = true;
-                                    foreach (var p in ps) try { p.Kill(); } catch { }
-                                }
-                            }
-                            catch { }
-                        }
-                        if (!foundActive) break;
-                        System.Threading.Thread.Sleep(200);
-                    }
+                    CloseRunningProcesses(_targetDirectory);
                     // Settle time before PreserveUserData reads files and extraction overwrites
                     // them.
                     System.Threading.Thread.Sleep(300);
@@ -1195,29 +1179,7 @@ namespace ValriMex
 
                     // BƯỚC 0: TỰ ĐỘNG ĐÓNG CÁC TIẾN TRÌNH ĐANG CHẠY
                     PreserveUserData(_targetDirectory);
-                    int currentId = Process.GetCurrentProcess().Id;
-                    string[] procs = { "DorriVo MOD", "electron", "node", "python", "pythonw" };
-                    // Same kill loop as the other paths: up to 15 passes 200 ms apart, ending at
-                    // the first pass with no match.
-                    for (int k = 0; k < 15; k++)
-                    {
-                        bool foundActive = false;
-                        foreach (string pName in procs)
-                        {
-                            try
-                            {
-                                Process[] ps = Process.GetProcessesByName(pName).Where(p => p.Id != currentId && (pName == "DorriVo MOD" || IsRunningFrom(p, _targetDirectory))).ToArray();
-                                if (ps.Length > 0)
-                                {
-                                    foundActive = true;
-                                    foreach (var p in ps) try { p.Kill(); } catch { }
-                                }
-                            }
-                            catch { }
-                        }
-                        if (!foundActive) break;
-                        System.Threading.Thread.Sleep(200);
-                    }
+                    CloseRunningProcesses(_targetDirectory);
                     await Task.Delay(250);
 
                     // Resets both cards and marks the install card active; the first pill lights
